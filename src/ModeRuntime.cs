@@ -288,6 +288,7 @@ namespace FenriVia
                 // F cancels a placement in progress, or toggles the menu between closed (0) and
                 // root (1).
                 if (Input.GetKeyDown(KeyCode.F)) { if (_placementKind >= 0) CancelTrapPlacement(); else _abilityMenu = _abilityMenu == 0 ? 1 : 0; }
+                if (Input.GetKeyDown(KeyCode.G)) TryLocalKill(localActor);
                 UpdateTrapPlacement();
             }
             if (_localRoleSet && _localRole == PlayerRole.Impostor && Time.time >= _nextEnergySync)

@@ -1,0 +1,16 @@
+namespace FenriVia
+{
+    internal enum PlayerRole
+    {
+        Unknown,
+        Crew,
+        Impostor
+    }
+
+    internal enum SessionOutcome
+    {
+        None,
+        CrewVictory,
+        ImpostorVictory
+    }
+}
