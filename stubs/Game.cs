@@ -53,7 +53,9 @@ public class GameDirector : MonoBehaviour
 public class PlayerAvatar : MonoBehaviour
 {
     public PhotonView photonView;
+#pragma warning disable CS0414, CS0169 // read by reflection, as the plug-in reads the game's
     private bool deadSet;
+#pragma warning restore CS0414, CS0169
 
     private void Awake() { photonView = GetComponent<PhotonView>(); }
     public void PlayerDeath(int enemyIndex) { deadSet = true; }
@@ -76,7 +78,9 @@ public class EnergyUI : MonoBehaviour
 public class HUD : MonoBehaviour
 {
     public static HUD instance;
+#pragma warning disable CS0169 // read by reflection, as the plug-in reads the game's
     private bool hidden;
+#pragma warning restore CS0169
     private void Awake() { instance = this; }
 }
 

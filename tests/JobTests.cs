@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Photon.Pun;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -95,7 +94,7 @@ public class JobTests : PluginTest
         Avatar(2).transform.position = new Vector3(2f, 0f, 0f);
         Press(KeyCode.G);
         Assert.True(Dead(2));
-        Assert.Equal("Energy 65/100", Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Single(text => text.gameObject.name == "VellazaAnomalousEnergy").text);
+        Assert.Equal("Energy 65/100", EnergyText);
         Avatar(3).transform.position = new Vector3(0f, 0f, 2f);
         Step(7f);
         Press(KeyCode.G);
@@ -137,10 +136,15 @@ public class JobTests : PluginTest
         Start(3, impostor: 1, config: "[Traps]\nTrapLifetime = 1\n");
         ToLevel();
         Step(5f);
-        Press(KeyCode.F);
-        Click(648f, 540f);
-        Click(648f, 540f);
-        Click(960f, 540f);
+        // F opens the menu; Traps, then Small trap sit left of its centre; a left click places it.
+        void PlaceTrap()
+        {
+            Press(KeyCode.F);
+            Click(648f, 540f);
+            Click(648f, 540f);
+            Click(960f, 540f);
+        }
+        PlaceTrap();
         Assert.Equal(1, Sent("VellazaTrapPlaced", 2).Single()[0]);
         Assert.Contains("Trap placed.", Engine.Labels);
         Avatar(2).transform.position = new Vector3(0.5f, 0f, 3.2f);
@@ -150,10 +154,7 @@ public class JobTests : PluginTest
         Assert.Contains("notice_trap_killed", Notices(2));
         Assert.False(Exists("VellazaAnomalousTrap_1"));
         Step(20f);
-        Press(KeyCode.F);
-        Click(648f, 540f);
-        Click(648f, 540f);
-        Click(960f, 540f);
+        PlaceTrap();
         Step(9f);
         Assert.True(Exists("VellazaAnomalousTrap_2"));
         Step(1.5f);
@@ -189,8 +190,7 @@ public class JobTests : PluginTest
         ToLevel();
         View.Receive(P(1), "VellazaRequestSpawnMonster", "Drifter");
         Step(5f);
-        string text = Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Single(label => label.gameObject.name == "VellazaAnomalousEnergy").text;
-        Assert.InRange(int.Parse(text.Split(' ', '/')[1]), 71, 75);
+        Assert.InRange(int.Parse(EnergyText.Split(' ', '/')[1]), 71, 75);
     }
 
     [Fact]

@@ -29,6 +29,7 @@ public abstract class PluginTest
     protected static int Points(int actor) => (int)Sent("VellazaReceiveProgress", actor).Last()[1];
     protected static Button[] VoteButtons => Resources.FindObjectsOfTypeAll<Button>();
     protected static string[] Captions(Button[] buttons) => buttons.Select(button => button.gameObject.GetComponentsInChildren<TextMeshProUGUI>()[0].text).ToArray();
+    protected static string EnergyText => Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().Single(text => text.gameObject.name == "VellazaAnomalousEnergy").text;
     protected static bool Exists(string name) => Resources.FindObjectsOfTypeAll<GameObject>().Any(obj => obj.name == name);
 
     protected static void Step(float seconds = 0.1f)
