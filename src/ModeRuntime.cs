@@ -803,10 +803,11 @@ namespace FenriVia
         private static float GetMonsterSummonCost(EnemySetup setup, float baseCost, float extraMonsterCost)
         {
             int extraSpawnPoints = setup == null || setup.spawnObjects == null ? 0 : setup.spawnObjects.Count;
-            float difficultyCost = MonsterDifficulty(setup) switch { 3 => 90f, 1 => 40f, _ => 65f };
-            // The difficulty sets the base: 1 costs 40, 3 costs 90 and anything else 65. Each
-            // spawn object beyond the first adds extraMonsterCost, and the total is clamped to
-            // 1..200. Example: difficulty 3 with 3 objects and an extra of 10 costs 110.
+            float difficultyCost = baseCost + MonsterDifficulty(setup) switch { 3 => 50f, 1 => 0f, _ => 25f };
+            // The difficulty adds to the base: 1 adds nothing, 3 adds 50 and anything else 25.
+            // Each spawn object beyond the first adds extraMonsterCost, and the total is clamped
+            // to 1..200. Example: a base of 40, difficulty 3 with 3 objects and an extra of 10
+            // costs 110.
             return Mathf.Clamp(difficultyCost + Mathf.Max(0, extraSpawnPoints - 1) * extraMonsterCost, 1f, 200f);
         }
 
@@ -1528,7 +1529,7 @@ namespace FenriVia
                     // 175 (scaled). IMGUI y points down, so -90 is the top.
                     float angle = (category * 120f - 210f) * Mathf.Deg2Rad;
                     // These labels match the difficulty base costs in GetMonsterSummonCost.
-                    int requiredPoints = category == 1 ? 40 : category == 2 ? 65 : 90;
+                    int requiredPoints = Mathf.CeilToInt(_plugin.MonsterEnergyCost.Value) + (category - 1) * 25;
                     if (MenuNode(center + new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * primaryRadius), rootRadius,
                         categories[category - 1], ModeLocalization.Text("difficulty_from", requiredPoints)))
                     {

@@ -165,17 +165,17 @@ public class JobTests : PluginTest
     [Fact]
     public void MonsterCatalogReachesTheImpostorAndASummonSpawnsAheadOfTheNearestCrew()
     {
-        Start(2, impostor: 2, config: "[Energy]\nAnomalousEnergyRegen = 0\n");
+        Start(2, impostor: 2, config: "[Energy]\nAnomalousEnergyRegen = 0\n[Monsters]\nMonsterEnergyCost = 30\n");
         ToLevel();
         View.Receive(P(2), "VellazaRequestMonsterCatalog");
         var catalog = Sent("VellazaReceiveMonsterCatalog", 2).Single();
         Assert.Equal(new[] { "Drifter", "Mites", "Stalker", "Warden" }, catalog[0]);
-        Assert.Equal(new[] { 40, 60, 65, 90 }, catalog[1]);
+        Assert.Equal(new[] { 30, 50, 55, 80 }, catalog[1]);
         Assert.Equal(new[] { 1, 1, 2, 3 }, catalog[2]);
         View.Receive(P(2), "VellazaRequestSpawnMonster", "Warden");
         var spawned = Resources.FindObjectsOfTypeAll<GameObject>().Single(obj => obj.name == "Warden(Clone)");
         Assert.Equal(new Vector3(0f, 0.5f, 8f), spawned.transform.position);
-        Assert.Equal(10f, Sent("VellazaReceiveProgress", 2).Last()[2]);
+        Assert.Equal(20f, Sent("VellazaReceiveProgress", 2).Last()[2]);
         Assert.Equal(new object[] { (byte)1, 45f }, Sent("VellazaReceiveCooldown", 2).Single());
         View.Receive(P(2), "VellazaRequestSpawnMonster", "Drifter");
         Step(45.1f);
