@@ -226,6 +226,8 @@ namespace FenriVia
 
             if (!SemiFunc.RunIsLevel() && _activeTraps.Count > 0) ClearLocalTraps();
             if (_placementKind >= 0 && (!SemiFunc.RunIsLevel() || _outcome != SessionOutcome.None || _meetingActive || _placementPreview == null)) CancelTrapPlacement();
+            // The ability menu closes with the level, so it does not hold the cursor in the shop.
+            if (!SemiFunc.RunIsLevel()) _abilityMenu = 0;
 
             int localActor = PhotonNetwork.LocalPlayer.ActorNumber;
             // Ready is reported once at once, then every 3 s of unscaled time until a session

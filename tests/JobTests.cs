@@ -128,6 +128,10 @@ public class JobTests : PluginTest
         Click(960f, 294f);
         Assert.True(Exists("Drifter(Clone)"));
         Assert.DoesNotContain("Mites", Engine.Labels);
+        Press(KeyCode.F);
+        RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.RunLevel);
+        Step();
+        Assert.False(Cursor.visible);
     }
 
     [Fact]
