@@ -700,10 +700,10 @@ namespace FenriVia
             float cost = Mathf.Clamp(_plugin.TrapEnergyCost.Value + (kind == 1 ? 25f : 0f), 1f, 100f);
             if (source.Energy < cost) { Notify(sourceActor, "notice_not_enough", Mathf.CeilToInt(cost)); return; }
             if (Time.time < _trapReadyAt) { Notify(sourceActor, "notice_trap_cooldown", Mathf.CeilToInt(_trapReadyAt - Time.time)); return; }
-            var source2 = FindAvatar(sourceActor); if (source2 == null || !IsAlive(source2)) return;
+            var sourceAvatar = FindAvatar(sourceActor); if (sourceAvatar == null || !IsAlive(sourceAvatar)) return;
             // The explicit NaN checks matter because Vector3.Distance with a NaN component yields
             // NaN, and NaN > 5f is false, so the distance test alone would accept such a position.
-            if (float.IsNaN(requestedPosition.x) || float.IsNaN(requestedPosition.y) || float.IsNaN(requestedPosition.z) || Vector3.Distance(source2.transform.position, requestedPosition) > 5f) { Notify(sourceActor, "notice_trap_far"); return; }
+            if (float.IsNaN(requestedPosition.x) || float.IsNaN(requestedPosition.y) || float.IsNaN(requestedPosition.z) || Vector3.Distance(sourceAvatar.transform.position, requestedPosition) > 5f) { Notify(sourceActor, "notice_trap_far"); return; }
             RaycastHit hit;
             // The ground probe starts 0.6 above the requested point and reaches 1.5 down, so the
             // surface must lie between 0.6 above and 0.9 below it. normal.y >= 0.65 allows slopes
@@ -804,13 +804,13 @@ namespace FenriVia
 
         private static float GetMonsterSummonCost(EnemySetup setup, float baseCost, float extraMonsterCost)
         {
-            int extraSpawnPoints = setup == null || setup.spawnObjects == null ? 0 : setup.spawnObjects.Count;
+            int spawnObjectCount = setup == null || setup.spawnObjects == null ? 0 : setup.spawnObjects.Count;
             float difficultyCost = baseCost + MonsterDifficulty(setup) switch { 3 => 50f, 1 => 0f, _ => 25f };
             // The difficulty adds to the base: 1 adds nothing, 3 adds 50 and anything else 25.
             // Each spawn object beyond the first adds extraMonsterCost, and the total is clamped
             // to 1..200. Example: a base of 40, difficulty 3 with 3 objects and an extra of 10
             // costs 110.
-            return Mathf.Clamp(difficultyCost + Mathf.Max(0, extraSpawnPoints - 1) * extraMonsterCost, 1f, 200f);
+            return Mathf.Clamp(difficultyCost + Mathf.Max(0, spawnObjectCount - 1) * extraMonsterCost, 1f, 200f);
         }
 
 
@@ -1367,31 +1367,31 @@ namespace FenriVia
             if (_nativeEnergyText == null)
             {
                 var energyUi = EnergyUI.instance;
-                var level = energyUi == null ? null : EnergyTextField?.GetValue(energyUi) as TextMeshProUGUI;
+                var energyLabel = energyUi == null ? null : EnergyTextField?.GetValue(energyUi) as TextMeshProUGUI;
                 // The HUD canvas is preferred, with the energy text's canvas as a fallback.
                 RectTransform parent = HUDCanvas.instance == null ? null : HUDCanvas.instance.GetComponent<RectTransform>();
-                if (parent == null && level != null)
+                if (parent == null && energyLabel != null)
                 {
-                    var canvas = level.GetComponentInParent<Canvas>();
+                    var canvas = energyLabel.GetComponentInParent<Canvas>();
                     if (canvas != null) parent = canvas.GetComponent<RectTransform>();
                 }
-                if (level == null || parent == null)
+                if (energyLabel == null || parent == null)
                 {
                     if (Time.unscaledTime >= _nextHudWarningAt)
                     {
                         // The warning is logged at most once every 15 s while the HUD parts are
                         // missing.
                         _nextHudWarningAt = Time.unscaledTime + 15f;
-                        _plugin.Log.LogWarning("Anomalous energy HUD is waiting: energy text=" + (level != null) + ", HUD canvas=" + (parent != null));
+                        _plugin.Log.LogWarning("Anomalous energy HUD is waiting: energy text=" + (energyLabel != null) + ", HUD canvas=" + (parent != null));
                     }
                     return;
                 }
 
-                var deathLight = new GameObject("VellazaAnomalousEnergy", typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
-                deathLight.transform.SetParent(parent, false);
-                _nativeEnergyText = deathLight.GetComponent<TextMeshProUGUI>();
-                _nativeEnergyText.font = level.font;
-                _nativeEnergyText.fontSharedMaterial = level.fontSharedMaterial;
+                var energyObject = new GameObject("VellazaAnomalousEnergy", typeof(RectTransform), typeof(CanvasRenderer), typeof(TextMeshProUGUI));
+                energyObject.transform.SetParent(parent, false);
+                _nativeEnergyText = energyObject.GetComponent<TextMeshProUGUI>();
+                _nativeEnergyText.font = energyLabel.font;
+                _nativeEnergyText.fontSharedMaterial = energyLabel.fontSharedMaterial;
                 _plugin.Log.LogInfo("Anomalous energy HUD created.");
                 _nativeEnergyText.rectTransform.anchorMin = Vector2.zero;
                 _nativeEnergyText.rectTransform.anchorMax = Vector2.zero;
@@ -1491,8 +1491,8 @@ namespace FenriVia
             Vector2 center = new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
             float rootRadius = 72f * scale;
             Fill(new Rect(0f, 0f, Screen.width, Screen.height), new Color(.01f, .015f, .025f, .78f));
-            Color ring = GUI.color; GUI.color = new Color(.18f, .10f, .26f, .90f);
-            float halo = 100f * scale; GUI.DrawTexture(new Rect(center.x - halo, center.y - halo, halo * 2f, halo * 2f), MenuDisc); GUI.color = ring;
+            Color oldColor = GUI.color; GUI.color = new Color(.18f, .10f, .26f, .90f);
+            float halo = 100f * scale; GUI.DrawTexture(new Rect(center.x - halo, center.y - halo, halo * 2f, halo * 2f), MenuDisc); GUI.color = oldColor;
             string title = ModeLocalization.Text(_abilityMenu == 1 ? "menu_anomaly" : _abilityMenu == 2 ? "menu_traps" :
                 _abilityMenu == 3 ? "menu_difficulty" : "menu_monsters");
             GUI.Label(new Rect(center.x - halo, center.y - 38f * scale, halo * 2f, 30f * scale), title, MenuText(Mathf.RoundToInt(20f * scale), Color.white, true));
@@ -1500,7 +1500,7 @@ namespace FenriVia
                 MenuText(Mathf.RoundToInt(15f * scale), new Color(.79f, .64f, .96f)));
             GUI.Label(new Rect(center.x - 220f * scale, Screen.height - 58f * scale, 440f * scale, 30f * scale), ModeLocalization.Text("menu_close"),
                 MenuText(Mathf.RoundToInt(14f * scale), new Color(.78f, .78f, .82f)));
-            float radius = 260f * scale; float primaryRadius = 175f * scale;
+            float radius = 260f * scale; float verticalRadius = 175f * scale;
             if (_abilityMenu == 1)
             {
                 if (MenuNode(center + new Vector2(-radius, 0f), rootRadius, ModeLocalization.Text("menu_traps"), ModeLocalization.Text("menu_install")))
@@ -1531,9 +1531,9 @@ namespace FenriVia
                     // 175 (scaled). IMGUI y points down, so -90 is the top.
                     float angle = (category * 120f - 210f) * Mathf.Deg2Rad;
                     // These labels match the difficulty base costs in GetMonsterSummonCost.
-                    int requiredPoints = Mathf.CeilToInt(_plugin.MonsterEnergyCost.Value) + (category - 1) * 25;
-                    if (MenuNode(center + new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * primaryRadius), rootRadius,
-                        categories[category - 1], ModeLocalization.Text("difficulty_from", requiredPoints)))
+                    int requiredEnergy = Mathf.CeilToInt(_plugin.MonsterEnergyCost.Value) + (category - 1) * 25;
+                    if (MenuNode(center + new Vector2(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * verticalRadius), rootRadius,
+                        categories[category - 1], ModeLocalization.Text("difficulty_from", requiredEnergy)))
                     {
                         _monsterCategory = category; _monsterPage = 0; _abilityMenu = 4;
                     }
