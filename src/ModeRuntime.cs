@@ -1046,7 +1046,7 @@ namespace FenriVia
 
         internal void ReceiveNotice(string key, string[] args)
         {
-            _notice = ModeLocalization.Text(key ?? string.Empty, (args ?? Array.Empty<string>()).Cast<object>().ToArray());
+            _notice = ModeLocalization.Text(key ?? string.Empty, args ?? Array.Empty<string>());
         }
 
         private void RegenerateEnergy()
